@@ -125,6 +125,18 @@ public sealed class AudioFileTests : IDisposable
         Assert.Equal(("4", "10"), (file.TrackNumber, file.TrackTotal));
     }
 
+    [Fact]
+    public void An_edited_list_splits_into_values_and_an_unedited_one_keeps_its_form()
+    {
+        var path = _audio.Make("a.flac", TestAudio.Tone, "-metadata", "artist=X; Y", "-metadata", "genre=Rock");
+        new AudioFile(path) { Title = "New", Genre = "Pop; Jazz" }.Save();
+
+        using var saved = TagLib.File.Create(path);
+        var xiph = (TagLib.Ogg.XiphComment)saved.GetTag(TagTypes.Xiph, false);
+        Assert.Equal(["X; Y"], xiph.GetField("ARTIST"));
+        Assert.Equal(["Pop", "Jazz"], xiph.GetField("GENRE"));
+    }
+
     [Theory]
     [InlineData("big.wav", "pcm_s16le", "16 bit", "PCM")]
     [InlineData("big.flac", "flac", "16 bit", "FLAC")]
