@@ -112,9 +112,9 @@ public static class TagFieldCatalog
 		]);
 
 	/// <summary>
-	/// The total half of a pair. A Vorbis comment takes the total under its own name, the
-	/// file's other spelling first; it falls back to the joined number only where the file
-	/// keeps it there.
+	/// The total half of a pair. In a Vorbis comment it goes to the other spelling only where
+	/// the file holds that, else to the usual name, which is the one created; it goes into the
+	/// joined number only where the file keeps it there.
 	/// </summary>
 	static TagFieldDefinition Total(string id, string number, string xiphNumber, string xiphOther, string xiphTotal, string id3, string mp4, string ape) =>
 		new(id, TagValueKind.Text, number,
