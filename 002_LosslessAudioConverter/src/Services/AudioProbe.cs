@@ -55,7 +55,8 @@ public static class AudioProbe
     {
         try
         {
-            using var reader = new BinaryReader(File.OpenRead(path));
+            // ASCII reads one byte a char, so a chunk id of any bytes keeps the walk in step.
+            using var reader = new BinaryReader(File.OpenRead(path), System.Text.Encoding.ASCII);
             if (new string(reader.ReadChars(4)) != "RIFF") return (null, null);
             reader.ReadUInt32();
             if (new string(reader.ReadChars(4)) != "WAVE") return (null, null);
