@@ -112,7 +112,8 @@ public sealed class AudioFileTests : IDisposable
         var xiph = (TagLib.Ogg.XiphComment)saved.GetTag(TagTypes.Xiph, false);
         Assert.Empty(xiph.GetField("ARTIST"));
         Assert.Equal(["3"], xiph.GetField("TRACKNUMBER"));
-        Assert.Equal(("", "3", ""), (new AudioFile(path).Artist, new AudioFile(path).TrackNumber, new AudioFile(path).TrackTotal));
+        var reread = new AudioFile(path);
+        Assert.Equal(("", "3", ""), (reread.Artist, reread.TrackNumber, reread.TrackTotal));
     }
 
     [Fact]
