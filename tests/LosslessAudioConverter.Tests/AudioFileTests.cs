@@ -116,14 +116,17 @@ public sealed class AudioFileTests : IDisposable
         Assert.Equal(("", "3", ""), (reread.Artist, reread.TrackNumber, reread.TrackTotal));
     }
 
-    [Fact]
-    public void A_number_typed_with_its_total_splits_into_both()
+    [Theory]
+    [InlineData("a.mp3", "libmp3lame", false, "10")]
+    // A total the file already holds is kept, and the number's shared trkn atom too.
+    [InlineData("a.m4a", "alac", true, "12")]
+    public void A_number_typed_with_its_total_splits_into_both(string name, string codec, bool tagged, string total)
     {
-        var path = _audio.Make("a.mp3", TestAudio.Tone);
+        var path = _audio.Make(name, TestAudio.Tone, ["-c:a", codec, .. tagged ? TestAudio.Tags : []]);
         new AudioFile(path) { TrackNumber = "4/10" }.Save();
 
         var file = new AudioFile(path);
-        Assert.Equal(("4", "10"), (file.TrackNumber, file.TrackTotal));
+        Assert.Equal(("4", total), (file.TrackNumber, file.TrackTotal));
     }
 
     [Fact]

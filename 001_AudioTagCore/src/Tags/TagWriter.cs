@@ -68,10 +68,15 @@ public static class TagWriter
 		string companion = companions.Count > 0 ? companions[0] : "";
 		// If the number side holds a joined pair, it is split here so each half lands in its own
 		// slot. For example, "3/12" with an empty total gives ("3", "12"), and "3/12" with total
-		// "10" gives ("3", "10").
+		// "10" gives ("3", "10"). The total half splits its companion number the same way, so a
+		// shared slot gets the same pair from both writes.
 		if (IsNumberHalf(definition))
 		{
 			(value, companion) = Split(value, companion);
+		}
+		else if (definition.Companion != null)
+		{
+			(companion, value) = Split(companion, value);
 		}
 
 		foreach (TagFormat container in tags.Containers)
