@@ -127,8 +127,9 @@ public static class TagWriter
 			return;
 		}
 
-		// An ID3v2 tag already in the file keeps its own version, so the frames match what it
-		// already holds. Only a tag created here takes the requested id3Version.
+		// A non-native ID3v2 tag keeps its own version, so the frames match what it already
+		// holds. The native tag, held or created, takes the requested id3Version, as the save
+		// writes it at that version.
 		int version = tag is Id3v2Tag existing && !create ? existing.Version : id3Version;
 		HashSet<string> fallbacks = SharedWith(container, definition.Companion, tags);
 

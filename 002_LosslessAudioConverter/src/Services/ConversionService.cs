@@ -213,12 +213,13 @@ public static class ConversionService
         string pixFmt;
         if (ext == ".flac")
         {
-            // FLAC at 16 or 24 bits keeps integer PCM; any other or unknown depth goes to 32-bit
-            // float so no bits are cut.
+            // FLAC at 16, 24 or 32 bits keeps integer PCM; any other or unknown depth goes to
+            // 32-bit float so no bits are cut.
             pixFmt = info.BitDepth switch
             {
                 16 => "pcm_s16le",
                 24 => "pcm_s24le",
+                32 => "pcm_s32le",
                 _ => "pcm_f32le",
             };
         }
