@@ -39,6 +39,7 @@ namespace AudioTagCore.Models
         private const int XtraNumberLength = 4;
         private const int XtraEntryHeaderLength = 12;
         private const int MaxXtraBodyLength = 65536;
+        private const int ReadBufferSize = 65536;
         public const string PictureDescription = "Front Cover";
 
         public AudioFile(string filePath, bool readOnly = true)
@@ -364,7 +365,7 @@ namespace AudioTagCore.Models
         {
             try
             {
-                using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, MaxXtraBodyLength);
+                using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, ReadBufferSize);
                 var marker = new byte[4];
                 if (fs.Read(marker, 0, 4) < 4 || marker[0] != 'f' || marker[1] != 'L'
                     || marker[2] != 'a' || marker[3] != 'C')
@@ -401,7 +402,7 @@ namespace AudioTagCore.Models
         {
             try
             {
-                using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, MaxXtraBodyLength);
+                using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, ReadBufferSize);
                 var header = new byte[10];
                 if (fs.Read(header, 0, 10) < 10 || header[0] != (byte)'I' || header[1] != (byte)'D'
                     || header[2] != (byte)'3')
@@ -444,7 +445,7 @@ namespace AudioTagCore.Models
         {
             try
             {
-                using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, MaxXtraBodyLength);
+                using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, ReadBufferSize);
                 var dsdChunk = new byte[28];
                 if (fs.Read(dsdChunk, 0, 28) < 28)
                     return new MemoryStream(System.IO.File.ReadAllBytes(filePath));
@@ -534,7 +535,7 @@ namespace AudioTagCore.Models
         {
             try
             {
-                using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, MaxXtraBodyLength);
+                using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, ReadBufferSize);
                 var result = new MemoryStream();
                 var head = new byte[8];
 
@@ -543,7 +544,7 @@ namespace AudioTagCore.Models
                     long boxStart = fs.Position;
                     if (fs.Read(head, 0, 8) < 8) break;
                     var size = Mp4Boxes.ReadUInt32(head);
-                    var type = Encoding.ASCII.GetString(head, 4, 4);
+                    var type = Encoding.ASCII.GetString(head, 4, FourCcLength);
 
                     // A size below 8 (0 = to end of file, 1 = 64-bit size) is not handled here, so
                     // the file is read whole.
@@ -556,7 +557,7 @@ namespace AudioTagCore.Models
                         // Write a small placeholder 'mdat' atom with 8 bytes of zero payload (total size 16)
                         uint newSize = 16;
                         Mp4Boxes.WriteUInt32(result, newSize);
-                        result.Write(head, 4, 4);
+                        result.Write(head, 4, FourCcLength);
                         result.Write(new byte[8], 0, 8);
 
                         // Skip the actual raw audio payload bytes in the input file
@@ -591,9 +592,9 @@ namespace AudioTagCore.Models
         {
             try
             {
-                using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, MaxXtraBodyLength);
-                var riffHeader = new byte[XtraEntryHeaderLength];
-                if (fs.Read(riffHeader, 0, XtraEntryHeaderLength) < XtraEntryHeaderLength)
+                using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, ReadBufferSize);
+                var riffHeader = new byte[12];
+                if (fs.Read(riffHeader, 0, 12) < 12)
                     return new MemoryStream(System.IO.File.ReadAllBytes(filePath));
 
                 if (!(riffHeader[0] == 'R' && riffHeader[1] == 'I' && riffHeader[2] == 'F' && riffHeader[3] == 'F'
@@ -601,14 +602,14 @@ namespace AudioTagCore.Models
                     return new MemoryStream(System.IO.File.ReadAllBytes(filePath));
 
                 var result = new MemoryStream();
-                result.Write(riffHeader, 0, XtraEntryHeaderLength);
+                result.Write(riffHeader, 0, 12);
 
                 var chunkHead = new byte[8];
                 while (fs.Position < fileLength)
                 {
                     long chunkStart = fs.Position;
                     if (fs.Read(chunkHead, 0, 8) < 8) break;
-                    string cId = Encoding.ASCII.GetString(chunkHead, 0, 4);
+                    string cId = Encoding.ASCII.GetString(chunkHead, 0, FourCcLength);
                     uint size = BitConverter.ToUInt32(chunkHead, 4);
 
                     // A data chunk over 4096 bytes becomes exactly 4096 zero bytes so TagLib#
@@ -616,7 +617,7 @@ namespace AudioTagCore.Models
                     if (cId == "data" && size > 4096)
                     {
                         // Replace raw audio sample block with an empty 4096 byte data chunk
-                        result.Write(chunkHead, 0, 4); // "data"
+                        result.Write(chunkHead, 0, FourCcLength); // "data"
                         result.Write(BitConverter.GetBytes(4096u), 0, 4); // size 4096
                         result.Write(new byte[4096], 0, 4096); // 4096 bytes of silence
 
@@ -921,8 +922,8 @@ namespace AudioTagCore.Models
             if (s.Length < 12) return false;
             long originalPos = s.Position;
             s.Position = 0;
-            var hdr = new byte[XtraEntryHeaderLength];
-            if (s.Read(hdr, 0, XtraEntryHeaderLength) != XtraEntryHeaderLength)
+            var hdr = new byte[12];
+            if (s.Read(hdr, 0, 12) != 12)
             {
                 s.Position = originalPos;
                 return false;
@@ -1009,7 +1010,7 @@ namespace AudioTagCore.Models
             try
             {
                 using var listPayload = new MemoryStream();
-                listPayload.Write(Encoding.ASCII.GetBytes("INFO"), 0, 4);
+                listPayload.Write(Encoding.ASCII.GetBytes("INFO"), 0, FourCcLength);
 
                 foreach (var (fourcc, value) in fields)
                 {
@@ -1024,14 +1025,14 @@ namespace AudioTagCore.Models
                 StripTrailingListChunks(fs);
                 // A payload of only "INFO" (4 bytes) means no field had a value, so no empty LIST
                 // chunk is written.
-                if (listPayload.Length <= 4) return;
+                if (listPayload.Length <= FourCcLength) return;
 
                 fs.Seek(0, SeekOrigin.End);
                 // RIFF chunks start on even offsets, so a pad byte goes in first when the file
                 // length is odd.
                 if ((fs.Position % 2) != 0) fs.WriteByte(0);
 
-                fs.Write(Encoding.ASCII.GetBytes("LIST"), 0, 4);
+                fs.Write(Encoding.ASCII.GetBytes("LIST"), 0, FourCcLength);
                 fs.Write(BitConverter.GetBytes((uint)listPayload.Length), 0, 4);
                 listPayload.Position = 0;
                 listPayload.CopyTo(fs);
@@ -1061,7 +1062,7 @@ namespace AudioTagCore.Models
 
                 long p = 12;
                 long lastHdr = -1;
-                var fourcc = new byte[4];
+                var fourcc = new byte[FourCcLength];
                 uint lastSize = 0;
                 while (p < total)
                 {
@@ -1082,7 +1083,7 @@ namespace AudioTagCore.Models
                     // understood, so nothing is changed.
                     if (next > total) return;
                     lastHdr = p;
-                    Array.Copy(hdr, fourcc, 4);
+                    Array.Copy(hdr, fourcc, FourCcLength);
                     lastSize = sz;
                     p = next;
                 }
@@ -1175,7 +1176,7 @@ namespace AudioTagCore.Models
             // byte follows that the size does not count.
             int chunkSize = bytes.Length + 1;
 
-            s.Write(Encoding.ASCII.GetBytes(fourcc), 0, 4);
+            s.Write(Encoding.ASCII.GetBytes(fourcc), 0, FourCcLength);
             s.Write(BitConverter.GetBytes((uint)chunkSize), 0, 4);
             s.Write(bytes, 0, bytes.Length);
             s.WriteByte(0); // NUL terminator
@@ -1217,7 +1218,7 @@ namespace AudioTagCore.Models
                 // Free the atom in place: retype to `free` — content and declared size unchanged,
                 // no box shifted.
                 fs.Position = x.TypePosition;
-                fs.Write(Encoding.ASCII.GetBytes("free"), 0, 4);
+                fs.Write(Encoding.ASCII.GetBytes("free"), 0, FourCcLength);
             }
             catch
             {
@@ -1238,7 +1239,7 @@ namespace AudioTagCore.Models
             while (position + XtraEntryHeaderLength <= body.Length)
             {
                 long entrySize = Mp4Boxes.ReadUInt32(body.AsSpan(position));
-                long declaredLength = Mp4Boxes.ReadUInt32(body.AsSpan(position + 4));
+                long declaredLength = Mp4Boxes.ReadUInt32(body.AsSpan(position + XtraNumberLength));
                 // A size below the 12-byte header would stall the walk or step backwards, so it
                 // counts as broken.
                 if (entrySize < XtraEntryHeaderLength) return false;
