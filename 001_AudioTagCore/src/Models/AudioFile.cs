@@ -404,8 +404,8 @@ namespace AudioTagCore.Models
             {
                 using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, ReadBufferSize);
                 var header = new byte[10];
-                if (fs.Read(header, 0, 10) < 10 || header[0] != (byte)'I' || header[1] != (byte)'D'
-                    || header[2] != (byte)'3')
+                if (fs.Read(header, 0, 10) < 10 || header[0] != 'I' || header[1] != 'D'
+                    || header[2] != '3')
                     return new MemoryStream(System.IO.File.ReadAllBytes(filePath));
 
                 // ID3v2 tag size is a syncsafe integer (7 bits per byte).
@@ -708,7 +708,7 @@ namespace AudioTagCore.Models
             foreach (var field in TagFieldCatalog.Fields)
                 _values[field.Id] = field.Kind == TagValueKind.Boolean
                     ? (_tags.Flag(field.Id) ? "1" : "")
-                    : TagValueList.Join(_tags.Value(field.Id)?.Values ?? System.Array.Empty<string>());
+                    : TagValueList.Join(_tags.Value(field.Id)?.Values ?? Array.Empty<string>());
             OnPropertyChanged(null!);
         }
 
@@ -929,8 +929,8 @@ namespace AudioTagCore.Models
                 return false;
             }
 
-            bool isRiffWave = hdr[0] == (int)'R' && hdr[1] == (int)'I' && hdr[2] == (int)'F' && hdr[3] == (int)'F'
-                && hdr[8] == (int)'W' && hdr[9] == (int)'A' && hdr[10] == (int)'V' && hdr[11] == (int)'E';
+            bool isRiffWave = hdr[0] == 'R' && hdr[1] == 'I' && hdr[2] == 'F' && hdr[3] == 'F'
+                && hdr[8] == 'W' && hdr[9] == 'A' && hdr[10] == 'V' && hdr[11] == 'E';
             if (!isRiffWave) s.Position = originalPos;
             return isRiffWave;
         }
@@ -1101,7 +1101,7 @@ namespace AudioTagCore.Models
 
                 // Growing the size by the gap keeps the size's parity; an odd-sized JUNK already
                 // had its pad byte counted in p.
-                uint newSize = (uint)((long)lastSize + gap);
+                uint newSize = (uint)(lastSize + gap);
                 fs.Position = lastHdr + 4;
                 fs.Write(BitConverter.GetBytes(newSize), 0, 4);
             }
@@ -1304,7 +1304,7 @@ namespace AudioTagCore.Models
                 var imageData = System.IO.File.ReadAllBytes(imagePath);
                 var mimeType = ImageFormats.MimeTypeForExtension(
                     Path.GetExtension(imagePath).ToLowerInvariant());
-                var pic = new global::TagLib.Picture
+                var pic = new TagLib.Picture
                 {
                     Type = PictureType.FrontCover,
                     MimeType = mimeType,
@@ -1312,7 +1312,7 @@ namespace AudioTagCore.Models
                     Data = new ByteVector(imageData)
                 };
                 // Adding cover art replaces every existing picture with the single front cover.
-                _tagFile.Tag.Pictures = new global::TagLib.IPicture[] { pic };
+                _tagFile.Tag.Pictures = new TagLib.IPicture[] { pic };
                 return true;
             }
             catch { return false; }
@@ -1321,7 +1321,7 @@ namespace AudioTagCore.Models
         public void RemoveCoverArt()
         {
             if (_tagFile == null) return;
-            _tagFile.Tag.Pictures = System.Array.Empty<global::TagLib.IPicture>();
+            _tagFile.Tag.Pictures = Array.Empty<TagLib.IPicture>();
         }
 
         /// <summary>Replaces the file's cover art with in-memory image bytes (e.g. undo).</summary>
@@ -1330,49 +1330,49 @@ namespace AudioTagCore.Models
             if (_tagFile == null) return;
             if (data == null || data.Length == 0)
             {
-                _tagFile.Tag.Pictures = System.Array.Empty<global::TagLib.IPicture>();
+                _tagFile.Tag.Pictures = Array.Empty<TagLib.IPicture>();
                 return;
             }
             // Without a given MIME type it is taken from the image's magic bytes, and PNG is
             // assumed when that detection gives nothing.
             mimeType ??= ImageFormats.DetectFromMagic(data) ?? "image/png";
-            var pic = new global::TagLib.Picture
+            var pic = new TagLib.Picture
             {
                 Type = PictureType.FrontCover,
                 MimeType = mimeType,
                 Description = PictureDescription,
                 Data = new ByteVector(data)
             };
-            _tagFile.Tag.Pictures = new global::TagLib.IPicture[] { pic };
+            _tagFile.Tag.Pictures = new TagLib.IPicture[] { pic };
         }
 
         /// <summary>Snapshot of the file's full picture collection (type and description preserved).</summary>
         public TagLib.IPicture[] GetPictures()
         {
             var pics = _tagFile?.Tag?.Pictures;
-            if (pics == null || pics.Length == 0) return System.Array.Empty<global::TagLib.IPicture>();
-            var copy = new global::TagLib.IPicture[pics.Length];
+            if (pics == null || pics.Length == 0) return Array.Empty<TagLib.IPicture>();
+            var copy = new TagLib.IPicture[pics.Length];
             for (int i = 0; i < pics.Length; i++) copy[i] = CopyPicture(pics[i]);
             return copy;
         }
 
         /// <summary>Replaces the picture collection (ordered) with copies of the given pictures.</summary>
-        public void SetPictures(IReadOnlyList<global::TagLib.IPicture> pictures)
+        public void SetPictures(IReadOnlyList<TagLib.IPicture> pictures)
         {
             if (_tagFile == null) return;
-            var copy = new global::TagLib.IPicture[pictures.Count];
+            var copy = new TagLib.IPicture[pictures.Count];
             for (int i = 0; i < pictures.Count; i++) copy[i] = CopyPicture(pictures[i]);
             _tagFile.Tag.Pictures = copy;
         }
 
-        private static global::TagLib.IPicture CopyPicture(global::TagLib.IPicture picture)
+        private static TagLib.IPicture CopyPicture(TagLib.IPicture picture)
         {
             var data = picture.Data.Data;
             // FLAC pictures keep their own type so that FLAC-specific fields survive the copy; the
             // MIME type is detected again from the bytes.
-            global::TagLib.IPicture copy = picture is global::TagLib.Flac.Picture
-                ? new global::TagLib.Flac.Picture(picture)
-                : new global::TagLib.Picture(picture);
+            TagLib.IPicture copy = picture is TagLib.Flac.Picture
+                ? new TagLib.Flac.Picture(picture)
+                : new TagLib.Picture(picture);
             copy.Data = new ByteVector(data);
             copy.MimeType = ImageFormats.DetectFromMagic(data) ?? picture.MimeType;
             return copy;
@@ -1404,14 +1404,14 @@ namespace AudioTagCore.Models
 
         // ─────────── Carrying edits across the reopen in Save ───────────
 
-        private (Dictionary<string, string> values, global::TagLib.IPicture[]? pictures) CaptureTagValues()
+        private (Dictionary<string, string> values, TagLib.IPicture[]? pictures) CaptureTagValues()
         {
             // The picture array is captured by reference; it is only applied again to the reopened
             // file.
             return (new Dictionary<string, string>(_values, StringComparer.Ordinal), _tagFile?.Tag?.Pictures);
         }
 
-        private void ApplyTagValues((Dictionary<string, string> values, global::TagLib.IPicture[]? pictures) state)
+        private void ApplyTagValues((Dictionary<string, string> values, TagLib.IPicture[]? pictures) state)
         {
             if (_tagFile == null) return;
             _values.Clear();
