@@ -124,18 +124,17 @@ namespace AudioTagCore.Models
             string trimmed = input.Trim().Replace('/', '-');
 
             var inv = CultureInfo.InvariantCulture;
-            var styles = DateTimeStyles.None;
 
             string[] keepDayPatterns = { "yyyy-MM-dd", "yyyy-M-d", "yyyy-M-dd", "yyyy-MM-d" };
             DateTime dt;
-            if (DateTime.TryParseExact(trimmed, keepDayPatterns, inv, styles, out dt))
+            if (DateTime.TryParseExact(trimmed, keepDayPatterns, inv, DateTimeStyles.None, out dt))
             {
                 normalized = dt.ToString("yyyy-MM-dd", inv);
                 return true;
             }
 
             string[] keepMonthPatterns = { "yyyy-MM", "yyyy-M" };
-            if (DateTime.TryParseExact(trimmed, keepMonthPatterns, inv, styles, out dt))
+            if (DateTime.TryParseExact(trimmed, keepMonthPatterns, inv, DateTimeStyles.None, out dt))
             {
                 normalized = dt.ToString("yyyy-MM", inv);
                 return true;
@@ -255,8 +254,7 @@ namespace AudioTagCore.Models
         {
             get
             {
-                var tagFileDur = _tagFile?.Properties?.Duration.TotalSeconds;
-                var d = tagFileDur.GetValueOrDefault(0);
+                var d = _tagFile?.Properties?.Duration.TotalSeconds ?? 0;
                 return d > 0 ? d : _durationSeconds;
             }
         }
@@ -555,8 +553,7 @@ namespace AudioTagCore.Models
                     if (type == "mdat" && size > 16)
                     {
                         // Write a small placeholder 'mdat' atom with 8 bytes of zero payload (total size 16)
-                        uint newSize = 16;
-                        Mp4Boxes.WriteUInt32(result, newSize);
+                        Mp4Boxes.WriteUInt32(result, 16);
                         result.Write(head, 4, FourCcLength);
                         result.Write(new byte[8], 0, 8);
 
@@ -680,8 +677,7 @@ namespace AudioTagCore.Models
             _tagFile = TagLib.File.Create(_filePath, ReadStyle.Average);
             DiscardInventedTags();
             
-            var tlDur = _tagFile.Properties?.Duration.TotalSeconds;
-            var dur = tlDur.GetValueOrDefault(0);
+            var dur = _tagFile.Properties?.Duration.TotalSeconds ?? 0;
             if (dur > 0) _durationSeconds = dur;
 
             ReadTags();
@@ -758,7 +754,7 @@ namespace AudioTagCore.Models
             // For a non-native ID3v2 tag its existing version is kept rather than the requested
             // one.
             int version = nativeId3v2 ? EffectiveId3Version(id3Version) : id3v2.Version;
-            if (version >= 4)
+            if (version >= Id3Version.V24)
             {
                 // v2.4 TDRL: ISO 8601, year/year-month/date — no TYER to keep in step.
                 var frame = TextInformationFrame.Get(id3v2, new ByteVector("TDRL"), true);
@@ -863,8 +859,8 @@ namespace AudioTagCore.Models
 
                 // An ID3v2 tag is created when the file has none, and its version is set so that a
                 // new tag is written at the version the caller chose.
-                if (_tagFile.GetTag(TagTypes.Id3v2, create: true) is TagLib.Id3v2.Tag emptyId3v2)
-                    emptyId3v2.Version = (byte)effectiveVersion;
+                if (_tagFile.GetTag(TagTypes.Id3v2, create: true) is TagLib.Id3v2.Tag id3v2)
+                    id3v2.Version = (byte)effectiveVersion;
 
                 // DefaultVersion and ForceDefaultVersion are static in TagLib#, so they are set
                 // only for this one save and restored in finally. SaveLock keeps two saves from
