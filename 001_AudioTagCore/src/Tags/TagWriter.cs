@@ -57,15 +57,15 @@ public static class TagWriter
 		TagFormat? native = TagFormats.Native(extension);
 		// The edited text is split against the values already held, so a field keeps its list
 		// form. A key missing from values is treated as empty, which clears the field.
-		IReadOnlyList<string> fields = TagValueList.Split(values.GetValueOrDefault(fieldId, ""), tags.Value(fieldId)?.Values);
-		IReadOnlyList<string> companions = definition.Companion == null
+		IReadOnlyList<string> fieldValues = TagValueList.Split(values.GetValueOrDefault(fieldId, ""), tags.Value(fieldId)?.Values);
+		IReadOnlyList<string> companionValues = definition.Companion == null
 			? Array.Empty<string>()
 			: TagValueList.Split(values.GetValueOrDefault(definition.Companion, ""), tags.Value(definition.Companion)?.Values);
 
 		// Only the first value feeds the derived slots (pairs, leading year, ID3v1). The full list
 		// goes only to slots with the Primary and NumberedGenre rules.
-		string value = fields.Count > 0 ? fields[0] : "";
-		string companion = companions.Count > 0 ? companions[0] : "";
+		string value = fieldValues.Count > 0 ? fieldValues[0] : "";
+		string companion = companionValues.Count > 0 ? companionValues[0] : "";
 		// If the number side holds a joined pair, it is split here so each half lands in its own
 		// slot. For example, "3/12" with an empty total gives ("3", "12"), and "3/12" with total
 		// "10" gives ("3", "10"). The total half splits its companion number the same way, so a
@@ -95,7 +95,7 @@ public static class TagWriter
 				continue;
 			}
 
-			WriteInto(file, container, definition, tags, value, fields, companion, isNative, id3Version);
+			WriteInto(file, container, definition, tags, value, fieldValues, companion, isNative, id3Version);
 		}
 	}
 
@@ -176,7 +176,7 @@ public static class TagWriter
 
 		// This stays null until a slot that holds values turns up. If no slot holds values, the
 		// empty held list is returned.
-		TagStorageSlot optionalFallback = null!;
+		TagStorageSlot? optionalFallback = null;
 		foreach (TagStorageSlot slot in definition.SlotsFor(container))
 		{
 			if (!slot.HoldsValues)
@@ -438,10 +438,10 @@ public static class TagWriter
 		if (TagSlotNames.Mp4FreeformParts(name) is { } parts)
 		{
 			// `SetDashBox` takes one value; the others are added to its atom after.
-			apple.SetDashBox(parts.Item1, parts.Item2, values.Count > 0 ? values[0] : "");
+			apple.SetDashBox(parts.Mean, parts.Name, values.Count > 0 ? values[0] : "");
 			if (values.Count > 0)
 			{
-				SetFreeformRest(apple, parts.Item1, parts.Item2, values);
+				SetFreeformRest(apple, parts.Mean, parts.Name, values);
 			}
 
 			return;
