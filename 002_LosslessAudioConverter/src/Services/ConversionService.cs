@@ -210,12 +210,12 @@ public static class ConversionService
     {
         var meta = MetadataService.Read(inputPath);
         string ext = Path.GetExtension(inputPath).ToLowerInvariant();
-        string pixFmt;
+        string codec;
         if (ext == ".flac")
         {
             // FLAC at 16, 24 or 32 bits keeps integer PCM; any other or unknown depth goes to
             // 32-bit float so no bits are cut.
-            pixFmt = info.BitDepth switch
+            codec = info.BitDepth switch
             {
                 16 => "pcm_s16le",
                 24 => "pcm_s24le",
@@ -227,7 +227,7 @@ public static class ConversionService
         {
             // ALAC at 24 or 32 bits goes to float; anything else, null included, is written as
             // 16-bit.
-            pixFmt = info.BitDepth is 24 or 32 ? "pcm_f32le" : "pcm_s16le";
+            codec = info.BitDepth is 24 or 32 ? "pcm_f32le" : "pcm_s16le";
         }
         else
         {
@@ -238,7 +238,7 @@ public static class ConversionService
 
         var args = new List<string>
         {
-            "-i", inputPath, "-c:a", pixFmt,
+            "-i", inputPath, "-c:a", codec,
             "-bitexact",  // deterministic WAV output across ffmpeg builds
             "-map", "0:a:0", "-map_metadata", "-1", "-f", "wav", "-y", outputPath,
         };

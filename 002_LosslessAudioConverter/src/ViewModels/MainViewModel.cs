@@ -293,14 +293,14 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // Files whose probe yields Unknown are never added, so every listed entry has a known
             // FormatType for UpdateFormatAvailability.
-            var ct = await Task.Run(() => AudioProbe.GetFormatTypeAsync(file)).ConfigureAwait(true);
-            if (ct != AudioFormatType.Unknown)
+            var formatType = await Task.Run(() => AudioProbe.GetFormatTypeAsync(file)).ConfigureAwait(true);
+            if (formatType != AudioFormatType.Unknown)
             {
                 Files.Add(new AudioFileEntry
                 {
                     FullPath = file,
                     DisplayName = Path.GetFileName(file),
-                    FormatType = ct
+                    FormatType = formatType
                 });
             }
         }
